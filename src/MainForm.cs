@@ -191,7 +191,7 @@ namespace WelvoNex
             ClientSize = new Size(1193, 770);
             // 小屏上按工作区等比缩小初始窗口，大屏保持设计尺寸（最大不超过 1193x770）
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-            float dpi = DeviceDpi / 96f;
+            float dpi = CurrentAutoScaleDimensions.Width / 96f;
             int cw = Math.Min(1193, (int)(wa.Width / dpi));
             int ch = Math.Min(770, (int)(wa.Height / dpi));
             ClientSize = new Size(cw, ch);
@@ -1168,9 +1168,9 @@ namespace WelvoNex
                 // dropped; for example, 5 values give 2 rows.
                 for (int i = 0; i + 1 < currentValues.Count; i += 2)
                 {
-                    // The high byte then the low byte of register i, followed by those of register
-                    // i+1, are handed to BitConverter.ToSingle in that order.
-                    float f = BitConverter.ToSingle(new byte[] { (byte)(currentValues[i] >> 8), (byte)currentValues[i], (byte)(currentValues[i + 1] >> 8), (byte)currentValues[i + 1] }, 0);
+                    // Register i is the high word, as for DWORD, and the 32 bits are read as an
+                    // IEEE754 float: 0x41C8 and 0x0000 give 25.
+                    float f = BitConverter.ToSingle(BitConverter.GetBytes((currentValues[i] << 16) | currentValues[i + 1]), 0);
                     grid.Rows.Add(ChanName(currentStart + i), (currentStart + i) + "~" + (currentStart + i + 1), f.ToString("G6"));
                 }
             }
@@ -1214,7 +1214,7 @@ namespace WelvoNex
                 // in FLOAT or DWORD mode.
                 for (int i = 0; i + 1 < auxValues.Count; i += 2)
                 {
-                    float f = BitConverter.ToSingle(new byte[] { (byte)(auxValues[i] >> 8), (byte)auxValues[i], (byte)(auxValues[i + 1] >> 8), (byte)auxValues[i + 1] }, 0);
+                    float f = BitConverter.ToSingle(BitConverter.GetBytes((auxValues[i] << 16) | auxValues[i + 1]), 0);
                     gridAux.Rows.Add(AuxName(auxStart + i), (auxStart + i) + "~" + (auxStart + i + 1), f.ToString("G6"));
                 }
             }
