@@ -130,8 +130,8 @@ namespace WelvoNex
 
         /// <summary>
         /// Checks a whole reply to a request with function code fc. Reads give registers
-        /// (0..65535) or bits (0/1, every bit of the data bytes); writes give the echoed address
-        /// and value. Returns false with a Chinese reason in err when the reply is unusable.
+        /// (0..65535) or bits (0/1, every bit of the data bytes); a write echo gives no values.
+        /// Returns false with a Chinese reason in err when the reply is unusable.
         /// </summary>
         public static bool ParseResponse(byte[] resp, int fc, out List<int> values, out string err)
         {
@@ -166,8 +166,6 @@ namespace WelvoNex
                 return true;
             }
             if (resp.Length != 8) { err = "写响应帧长度错误"; return false; }
-            values.Add((resp[2] << 8) | resp[3]);
-            values.Add((resp[4] << 8) | resp[5]);
             return true;
         }
     }

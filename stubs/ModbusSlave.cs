@@ -72,61 +72,58 @@ namespace DeviceStub
             if (len < 8) return Error(fc, 3);
             int addr = req[2] << 8 | req[3], qty = req[4] << 8 | req[5];
             InputRegs[15] = (int)(DateTime.Now - started).TotalSeconds & 0xFFFF;
-            lock (this)
+            if (fc <= 4)
             {
-                if (fc <= 4)
+                bool bits = fc <= 2;
+                if (qty < 1 || qty > (bits ? 2000 : 125)) return Error(fc, 3);
+                int size = fc == 1 ? Coils.Length : fc == 2 ? Inputs.Length : fc == 3 ? Holding.Length : InputRegs.Length;
+                if (addr + qty > size) return Error(fc, 2);
+                List<byte> data = new List<byte>();
+                if (bits)
                 {
-                    bool bits = fc <= 2;
-                    if (qty < 1 || qty > (bits ? 2000 : 125)) return Error(fc, 3);
-                    int size = fc == 1 ? Coils.Length : fc == 2 ? Inputs.Length : fc == 3 ? Holding.Length : InputRegs.Length;
-                    if (addr + qty > size) return Error(fc, 2);
-                    List<byte> data = new List<byte>();
-                    if (bits)
+                    bool[] src = fc == 1 ? Coils : Inputs;
+                    for (int i = 0; i < qty; i++)
                     {
-                        bool[] src = fc == 1 ? Coils : Inputs;
-                        for (int i = 0; i < qty; i++)
-                        {
-                            if (i % 8 == 0) data.Add(0);
-                            if (src[addr + i]) data[i / 8] |= (byte)(1 << (i % 8));
-                        }
+                        if (i % 8 == 0) data.Add(0);
+                        if (src[addr + i]) data[i / 8] |= (byte)(1 << (i % 8));
                     }
-                    else
-                    {
-                        int[] src = fc == 3 ? Holding : InputRegs;
-                        for (int i = 0; i < qty; i++) { data.Add((byte)(src[addr + i] >> 8)); data.Add((byte)src[addr + i]); }
-                    }
-                    data.Insert(0, (byte)data.Count);
-                    data.Insert(0, (byte)fc);
-                    data.Insert(0, (byte)Address);
-                    return WithCrc(data);
-                }
-                if (fc == 5)
-                {
-                    if (qty != 0xFF00 && qty != 0) return Error(fc, 3);
-                    if (addr >= Coils.Length) return Error(fc, 2);
-                    Coils[addr] = qty == 0xFF00;
-                }
-                else if (fc == 6)
-                {
-                    if (addr >= Holding.Length) return Error(fc, 2);
-                    SetHolding(addr, qty);
                 }
                 else
                 {
-                    int count = len > 6 ? req[6] : -1;
-                    bool coils = fc == 15;
-                    if (qty < 1 || qty > (coils ? 1968 : 123) || count != (coils ? (qty + 7) / 8 : qty * 2) || len != 9 + count)
-                        return Error(fc, 3);
-                    if (addr + qty > (coils ? Coils.Length : Holding.Length)) return Error(fc, 2);
-                    for (int i = 0; i < qty; i++)
-                    {
-                        if (coils) Coils[addr + i] = (req[7 + i / 8] >> (i % 8) & 1) != 0;
-                        else SetHolding(addr + i, req[7 + i * 2] << 8 | req[8 + i * 2]);
-                    }
+                    int[] src = fc == 3 ? Holding : InputRegs;
+                    for (int i = 0; i < qty; i++) { data.Add((byte)(src[addr + i] >> 8)); data.Add((byte)src[addr + i]); }
                 }
-                // 写操作回显：地址 + 值/数量
-                return WithCrc(new List<byte> { (byte)Address, (byte)fc, req[2], req[3], req[4], req[5] });
+                data.Insert(0, (byte)data.Count);
+                data.Insert(0, (byte)fc);
+                data.Insert(0, (byte)Address);
+                return WithCrc(data);
             }
+            if (fc == 5)
+            {
+                if (qty != 0xFF00 && qty != 0) return Error(fc, 3);
+                if (addr >= Coils.Length) return Error(fc, 2);
+                Coils[addr] = qty == 0xFF00;
+            }
+            else if (fc == 6)
+            {
+                if (addr >= Holding.Length) return Error(fc, 2);
+                SetHolding(addr, qty);
+            }
+            else
+            {
+                int count = req[6];
+                bool coils = fc == 15;
+                if (qty < 1 || qty > (coils ? 1968 : 123) || count != (coils ? (qty + 7) / 8 : qty * 2) || len != 9 + count)
+                    return Error(fc, 3);
+                if (addr + qty > (coils ? Coils.Length : Holding.Length)) return Error(fc, 2);
+                for (int i = 0; i < qty; i++)
+                {
+                    if (coils) Coils[addr + i] = (req[7 + i / 8] >> (i % 8) & 1) != 0;
+                    else SetHolding(addr + i, req[7 + i * 2] << 8 | req[8 + i * 2]);
+                }
+            }
+            // 写操作回显：地址 + 值/数量
+            return WithCrc(new List<byte> { (byte)Address, (byte)fc, req[2], req[3], req[4], req[5] });
         }
 
         private void SetHolding(int addr, int value)

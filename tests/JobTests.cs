@@ -27,6 +27,11 @@ namespace WelvoNex.Tests
                 Ui.Click(ui.Field<Button>("btnConnect"));
                 Assert.Equal("● 未连接", ui.Field<Label>("statusLbl").Text);
                 Assert.Contains("已断开连接", ui.Log);
+
+                ui.Combo("cmbPort").Items.Add("（未检测到串口）");
+                ui.Combo("cmbPort").SelectedItem = "（未检测到串口）";
+                Ui.Modal(() => Ui.Click(ui.Field<Button>("btnConnect")), f => Assert.Equal("参数错误", f.Text));
+                Assert.Equal("● 未连接", ui.Field<Label>("statusLbl").Text);
             }
         }
 
