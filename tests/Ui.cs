@@ -91,7 +91,7 @@ namespace WelvoNex.Tests
         }
 
         public T Field<T>(string name)
-        { return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Main); }
+        { return Private<T>(Main, name); }
         public ComboBox Combo(string name) { return Field<ComboBox>(name); }
         public TextBox Text(string name) { return Field<TextBox>(name); }
         public string Log { get { return Field<RichTextBox>("logBox").Text; } }
