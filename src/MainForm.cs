@@ -577,7 +577,8 @@ namespace WelvoNex
         private void RefreshRelayButtons()
         {
             // Redraws both relay buttons from the cached flags. It is called after a successful
-            // write or a coil read.
+            // write or a coil read; off the UI thread it re-posts itself with BeginInvoke.
+            if (InvokeRequired) { BeginInvoke(new MethodInvoker(RefreshRelayButtons)); return; }
             ApplyRelayButton(btnRelay1, "继电器1", relay1On);
             ApplyRelayButton(btnRelay2, "继电器2", relay2On);
         }
@@ -792,7 +793,7 @@ namespace WelvoNex
                         if (auxOn) DoReadAux(poll);   // 持续读03保持寄存器
                         if (bitsOn) DoReadBits(poll);  // 持续读01/02状态区
                     }
-                    catch (Exception ex) { AppendLog("轮询读取异常：" + ex.Message, C_RED); poll = null; SetPollBtn(false); continue; }
+                    catch (Exception ex) { AppendLog("轮询读取异常：" + ex.Message, C_RED); poll = null; pollOn = false; SetPollBtn(false); continue; }
                     // The next poll is timed from the end of this cycle, so the real period is the
                     // interval plus the time spent on the exchanges.
                     next = DateTime.Now.AddMilliseconds(poll.Interval);

@@ -147,8 +147,14 @@ namespace WelvoNex.Tests
             {
                 dev.Coils[0] = false; dev.Coils[1] = true;
                 ((CheckBox)Ui.Find(ui.Main, "同时读01/02状态")).Checked = true;
-                ui.Read("04 读输入寄存器", 0, 1);
-                Ui.Wait(() => ui.Log.Contains("读取成功(02)"));
+                // 跨线程改控件要抛异常，就像在调试器下那样
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try
+                {
+                    ui.Read("04 读输入寄存器", 0, 1);
+                    Ui.Wait(() => ui.Log.Contains("读取成功(02)"));
+                }
+                finally { Control.CheckForIllegalCrossThreadCalls = false; }
                 Assert.Equal("继电器1：关 OFF", ui.Field<Button>("btnRelay1").Text);
                 Assert.Equal("继电器2：开 ON", ui.Field<Button>("btnRelay2").Text);
                 Assert.Equal(dev.Inputs.Select(b => b ? "1" : "0"), ui.Column("grid02", 1));
