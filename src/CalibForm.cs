@@ -119,7 +119,7 @@ namespace WelvoNex
             Button btnClear = new Button
             {
                 Text = "雨量清零", Left = 634, Top = 8, Width = 150, Height = 27,
-                FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(16, 102, 58),
+                FlatStyle = FlatStyle.Flat, BackColor = C_BRAND,
                 ForeColor = Color.White, Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold)
             };
             btnClear.FlatAppearance.BorderSize = 1;

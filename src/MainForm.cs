@@ -50,9 +50,9 @@ namespace WelvoNex
         private const int AUX_QTY = 17;
 
         // 配色
-        private static readonly Color C_BLUE = Color.FromArgb(16, 102, 58);   // 昆仑志成绿（深绿）
+        private static readonly Color C_BRAND = Color.FromArgb(16, 102, 58);   // 昆仑志成绿（深绿）
         /// <summary>
-        /// These colours are used for log lines, buttons and headers. C_BLUE marks TX lines and
+        /// These colours are used for log lines, buttons and headers. C_BRAND marks TX lines and
         /// active relays, C_GREEN marks RX lines, C_RED marks errors and C_TEAL marks successes.
         /// </summary>
         private static readonly Color C_GREEN = Color.FromArgb(62, 132, 66);  // 浅绿
@@ -201,26 +201,26 @@ namespace WelvoNex
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
             // ---- 顶部标题 ----
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BLUE };
+            Panel header = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = C_BRAND };
             // The title label is placed right after the brand label's measured width, plus an
             // 8-pixel gap, so the two never overlap whatever the brand text is.
             Label hBrand = new Label
             {
-                Text = BRAND, ForeColor = Color.White, BackColor = C_BLUE,
+                Text = BRAND, ForeColor = Color.White, BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 13F, FontStyle.Bold),
                 AutoSize = true, Location = new Point(16, 10)
             };
             Label hTitle = new Label
             {
                 Text = "大棚主板 Modbus RTU 调试工具  " + VERSION,
-                ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BLUE,
+                ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10F), AutoSize = true,
                 Location = new Point(16 + hBrand.PreferredWidth + 8, 13)
             };
             statusLbl = new Label
             {
                 Text = "● 未连接", ForeColor = Color.FromArgb(255, 179, 179),
-                BackColor = C_BLUE, Font = new Font("Microsoft YaHei", 10F, FontStyle.Bold),
+                BackColor = C_BRAND, Font = new Font("Microsoft YaHei", 10F, FontStyle.Bold),
                 AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right
             };
             header.Controls.Add(hBrand);
@@ -300,7 +300,7 @@ namespace WelvoNex
             btnConnect = new Button
             {
                 Text = "连接设备", Left = 12, Top = 164, Width = 260, Height = 26,
-                BackColor = C_BLUE, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
+                BackColor = C_BRAND, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
                 Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold)
             };
             btnConnect.FlatAppearance.BorderSize = 0;
@@ -401,18 +401,18 @@ namespace WelvoNex
             Panel tools = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = Color.FromArgb(234, 242, 232) };
             // The format combo only changes how stored values are displayed. Changing it redraws
             // both grids from currentValues and auxValues without touching the device.
-            Label lblFmt = new Label { Text = "数据显示", ForeColor = C_BLUE, BackColor = tools.BackColor, Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold), AutoSize = true, Location = new Point(10, 8) };
+            Label lblFmt = new Label { Text = "数据显示", ForeColor = C_BRAND, BackColor = tools.BackColor, Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold), AutoSize = true, Location = new Point(10, 8) };
             Label lblFmt2 = new Label { Text = "格式：", BackColor = tools.BackColor, AutoSize = true, Location = new Point(140, 8) };
             cmbFmt = new ComboBox { Left = 188, Top = 5, Width = 90, DropDownStyle = ComboBoxStyle.DropDownList };
             cmbFmt.Items.AddRange(new object[] { "DEC", "HEX", "SIGNED", "FLOAT", "DWORD" });
             cmbFmt.SelectedItem = "DEC";
             cmbFmt.SelectedIndexChanged += (s, e) => { UpdateGrid(); UpdateGridAux(); };
             // 顶部两个只读开关（不写设备）：持续显示 03 区 / 01·02 状态区
-            CheckBox chk3 = new CheckBox { Text = "同时读03保持寄存器", Left = 300, Top = 8, AutoSize = true, BackColor = tools.BackColor, ForeColor = C_BLUE, Font = new Font("Microsoft YaHei", 9F), Checked = true };
+            CheckBox chk3 = new CheckBox { Text = "同时读03保持寄存器", Left = 300, Top = 8, AutoSize = true, BackColor = tools.BackColor, ForeColor = C_BRAND, Font = new Font("Microsoft YaHei", 9F), Checked = true };
             // Unchecking clears the parameter table at once. The comm thread reads auxOn before
             // each read or poll cycle, so later cycles skip the extra 03 request.
             chk3.CheckedChanged += (s, e) => { auxOn = chk3.Checked; if (!auxOn && gridAux != null) gridAux.Rows.Clear(); };
-            CheckBox chk0102 = new CheckBox { Text = "同时读01/02状态", Left = 470, Top = 8, AutoSize = true, BackColor = tools.BackColor, ForeColor = C_BLUE, Font = new Font("Microsoft YaHei", 9F), Checked = false };
+            CheckBox chk0102 = new CheckBox { Text = "同时读01/02状态", Left = 470, Top = 8, AutoSize = true, BackColor = tools.BackColor, ForeColor = C_BRAND, Font = new Font("Microsoft YaHei", 9F), Checked = false };
             // bitsOn works the same way for the 01/02 reads. Unchecking clears only the 02 grid,
             // and the relay buttons keep their last known state.
             chk0102.CheckedChanged += (s, e) => { bitsOn = chk0102.Checked; if (!bitsOn && grid02 != null) grid02.Rows.Clear(); };
@@ -423,14 +423,14 @@ namespace WelvoNex
             tools.Controls.Add(chk0102);
             Button btnCfg = AddButton(tools, "配置字", 660, 5, 95, 26);
             btnCfg.Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold);
-            btnCfg.ForeColor = C_BLUE;
+            btnCfg.ForeColor = C_BRAND;
             // Unlike calibration, the configuration dialog opens without a connection check.
             btnCfg.Click += (s, e) => {
                 new ConfigForm(this).ShowDialog(this);
             };
             Button btnHelp = AddButton(tools, "使用说明", 770, 5, 95, 26);
             btnHelp.Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold);
-            btnHelp.ForeColor = C_BLUE;
+            btnHelp.ForeColor = C_BRAND;
             btnHelp.Click += (s, e) => new HelpForm(Icon).ShowDialog(this);
             right.Controls.Add(tools);
 
@@ -442,7 +442,7 @@ namespace WelvoNex
             Panel relayArea = new Panel { Dock = DockStyle.Left, Width = 118, BackColor = Color.White };
             // Buttons are given fixed Top positions (30 and 66) below the 22-pixel docked title,
             // so they sit under it rather than docking.
-            Label relayTitle = new Label { Text = "01 继电器输出", Dock = DockStyle.Top, Height = 22, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold), ForeColor = C_BLUE, BackColor = Color.White };
+            Label relayTitle = new Label { Text = "01 继电器输出", Dock = DockStyle.Top, Height = 22, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold), ForeColor = C_BRAND, BackColor = Color.White };
             btnRelay1 = MakeRelayButton("继电器1：关", 30);
             btnRelay2 = MakeRelayButton("继电器2：关", 66);
             btnRelay1.Click += (s, e) => ToggleRelay(0);
@@ -452,7 +452,7 @@ namespace WelvoNex
             relayArea.Controls.Add(relayTitle);
             // 02 状态区
             Panel bitsArea = new Panel { Dock = DockStyle.Left, Width = 100, BackColor = Color.White };
-            Label bitsTitle = new Label { Text = "02 状态", Dock = DockStyle.Top, Height = 22, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold), ForeColor = C_BLUE, BackColor = Color.White };
+            Label bitsTitle = new Label { Text = "02 状态", Dock = DockStyle.Top, Height = 22, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Microsoft YaHei", 9F, FontStyle.Bold), ForeColor = C_BRAND, BackColor = Color.White };
             // 02 列：Fill 填满标题下方的全部高度
             grid02 = MakeBitGrid();
             // Index 0 makes the Fill grid dock last, so it takes only the height left under the
@@ -589,7 +589,7 @@ namespace WelvoNex
         {
             if (b == null) return;
             b.Text = name + (on ? "：开 ON" : "：关 OFF");
-            b.BackColor = on ? C_BLUE : Color.FromArgb(190, 190, 190);
+            b.BackColor = on ? C_BRAND : Color.FromArgb(190, 190, 190);
             b.ForeColor = Color.White;
         }
 
@@ -746,7 +746,7 @@ namespace WelvoNex
         {
             if (InvokeRequired) { BeginInvoke(new MethodInvoker(() => SetConnectedUi(on))); return; }
             btnConnect.Text = on ? "断开连接" : "连接设备";
-            btnConnect.BackColor = on ? C_RED : C_BLUE;
+            btnConnect.BackColor = on ? C_RED : C_BRAND;
             statusLbl.Text = on ? "● 已连接" : "● 未连接";
             statusLbl.ForeColor = on ? Color.FromArgb(172, 232, 164) : Color.FromArgb(255, 179, 179);
             // Any poll is reset with the connection: the button returns to "start", and it is
@@ -853,7 +853,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] req = ModbusCore.BuildRead(cmd.Slave, cmd.Fc, cmd.Start, cmd.Qty);
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                 byte[] resp; string err;
                 if (!ReceiveFrame(cmd.Slave, out resp, out err))
@@ -886,7 +886,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] req = ModbusCore.BuildRead(cmd.Slave, FC_READ_HOLDING, AUX_START, AUX_QTY);
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                 byte[] resp; string err;
                 if (!ReceiveFrame(cmd.Slave, out resp, out err))
@@ -929,7 +929,7 @@ namespace WelvoNex
                 sp.DiscardInBuffer();
                 byte[] req = ModbusCore.BuildRead(slave, fc, 0, BIT_QTY);
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                 byte[] resp; string err;
                 if (!ReceiveFrame(slave, out resp, out err))
@@ -987,7 +987,7 @@ namespace WelvoNex
                         return;
                 }
                 sp.Write(req, 0, req.Length);
-                AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
 
                 byte[] resp; string err;
                 if (!ReceiveFrame(cmd.Slave, out resp, out err))
@@ -1024,7 +1024,7 @@ namespace WelvoNex
                     sp.DiscardInBuffer();
                     byte[] req = ModbusCore.BuildRead(slave, FC_READ_HOLDING, start, qty);
                     sp.Write(req, 0, req.Length);
-                    AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
                     byte[] resp; string rerr;
                     if (!ReceiveFrame(slave, out resp, out rerr)) { err = rerr; return null; }
                     AppendLog("RX " + ModbusCore.Hex(resp), C_GREEN);
@@ -1053,7 +1053,7 @@ namespace WelvoNex
                     // here.
                     byte[] req = ModbusCore.BuildWriteReg(slave, addr, value);
                     sp.Write(req, 0, req.Length);
-                    AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
                     byte[] resp; string rerr;
                     if (!ReceiveFrame(slave, out resp, out rerr)) { err = rerr; return false; }
                     AppendLog("RX " + ModbusCore.Hex(resp), C_GREEN);
@@ -1082,7 +1082,7 @@ namespace WelvoNex
                     // wire is left to ModbusCore.
                     byte[] req = ModbusCore.BuildWriteCoil(slave, addr, on);
                     sp.Write(req, 0, req.Length);
-                    AppendLog("TX " + ModbusCore.Hex(req), C_BLUE);
+                    AppendLog("TX " + ModbusCore.Hex(req), C_BRAND);
                     byte[] resp; string rerr;
                     if (!ReceiveFrame(slave, out resp, out rerr)) { err = rerr; return false; }
                     AppendLog("RX " + ModbusCore.Hex(resp), C_GREEN);
