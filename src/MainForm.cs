@@ -1320,18 +1320,18 @@ namespace WelvoNex
             if (!int.TryParse(entWAddr.Text, out waddr) || waddr < 0) { Msg("写地址无效"); return; }
             // The combo text is parsed as a decimal code: "06" gives 6, "16" gives 16 (0x10). Text
             // with no leading number defaults to 6.
-            int wfc = FcFromText(cmbWfc.Text, 6);
+            int wfc = FcFromText(cmbWfc.Text, FC_WRITE_REG);
             string raw = entWVal.Text.Trim();
             int[] vals;
             // Any code other than 6 or 5 takes the list branch. Code 16 is parsed as numbers;
             // every other code is parsed as on/off words.
-            if (wfc == 6)
+            if (wfc == FC_WRITE_REG)
             {
                 int v;
                 if (!int.TryParse(raw, out v) || v < 0 || v > 65535) { Msg("寄存器值范围 0~65535"); return; }
                 vals = new[] { v };
             }
-            else if (wfc == 5)
+            else if (wfc == FC_WRITE_COIL)
             {
                 // Any text that IsOn does not recognise writes the coil off. For example, "2"
                 // gives 0.
@@ -1347,7 +1347,7 @@ namespace WelvoNex
                     // Empty entries are skipped, so "1,,2" becomes two values, and a trailing
                     // comma is harmless.
                     if (trim.Length == 0) continue;
-                    if (wfc == 16)
+                    if (wfc == FC_WRITE_MULTI_REGS)
                     {
                         int v;
                         if (!int.TryParse(trim, out v) || v < 0 || v > 65535) { Msg("寄存器值范围 0~65535"); return; }
@@ -1361,7 +1361,7 @@ namespace WelvoNex
                 if (list.Count == 0) { Msg("请输入要写入的值列表"); return; }
                 // 123 registers and 1968 coils are the most a single Modbus RTU write request can
                 // carry.
-                if (wfc == 16 && list.Count > 123) { Msg("一次最多写 123 个寄存器"); return; }
+                if (wfc == FC_WRITE_MULTI_REGS && list.Count > 123) { Msg("一次最多写 123 个寄存器"); return; }
                 if (wfc == FC_WRITE_MULTI_COILS && list.Count > 1968) { Msg("一次最多写 1968 个线圈"); return; }
                 vals = list.ToArray();
             }
@@ -1394,7 +1394,7 @@ namespace WelvoNex
             if (!int.TryParse(entSlave.Text, out slave) || slave < 1 || slave > 247)
             { Msg("从站地址范围 1~247"); return false; }
             // The read combo's default is 0x03 when its text has no leading number.
-            fc = FcFromText(cmbFc.Text, 0x03);
+            fc = FcFromText(cmbFc.Text, FC_READ_HOLDING);
             if (!int.TryParse(entAddr.Text, out start) || start < 0)
             { Msg("起始地址无效"); return false; }
             if (!int.TryParse(entQty.Text, out qty))
@@ -1423,11 +1423,11 @@ namespace WelvoNex
         private static int FcFromText(string text, int def)
         {
             if (string.IsNullOrEmpty(text)) return def;
-            int sp = text.IndexOf(' ');
-            if (sp <= 0) return def;
+            int space = text.IndexOf(' ');
+            if (space <= 0) return def;
             int v;
             // The code is read as decimal on purpose, so "15" becomes 15 (0x0F).
-            return int.TryParse(text.Substring(0, sp), out v) ? v : def;
+            return int.TryParse(text.Substring(0, space), out v) ? v : def;
         }
 
         private static bool IsOn(string s)
