@@ -254,7 +254,7 @@ namespace WelvoNex
                 if (zIdx < data.Count)
                     zStr = ((short)data[zIdx]).ToString();    // 有符号解释
                 if (fIdx < data.Count)
-                    fStr = ((int)data[fIdx]).ToString();      // 无符号
+                    fStr = data[fIdx].ToString();             // 无符号
                 // Columns are addressed by index here: 2 is zv and 5 is fv.
                 gridC.Rows[i].Cells[2].Value = zStr;   // zv 当前值列
                 gridC.Rows[i].Cells[5].Value = fStr;   // fv 当前值列

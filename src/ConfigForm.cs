@@ -5,7 +5,6 @@
  * CalibRead and ticks the boxes to match. Writing first sends the unlock value 808 to register 0
  * and only then writes the mask, stopping at the first step that fails.
  */
-using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;

@@ -1013,7 +1013,7 @@ namespace WelvoNex
             err = null;
             // TryParse leaves 0 on failure, which is outside 1..247, so any bad slave text falls
             // back to slave 1.
-            int slave = 1; int.TryParse(entSlave.Text, out slave);
+            int slave; int.TryParse(entSlave.Text, out slave);
             if (slave < 1 || slave > 247) slave = 1;
             // Returns null with err set on a timeout, a bad reply or a port exception. On success
             // it returns the parsed register values in address order.
@@ -1042,7 +1042,7 @@ namespace WelvoNex
             // Uses the same slave fallback to 1 and the same locking as CalibRead. Returns true
             // only when the reply parses as a valid 06 echo.
             err = null;
-            int slave = 1; int.TryParse(entSlave.Text, out slave);
+            int slave; int.TryParse(entSlave.Text, out slave);
             if (slave < 1 || slave > 247) slave = 1;
             lock (spLock)
             {
@@ -1071,7 +1071,7 @@ namespace WelvoNex
             // Same pattern as CalibWriteReg but for function 05. ToggleRelay passes the relay
             // index as the coil address.
             err = null;
-            int slave = 1; int.TryParse(entSlave.Text, out slave);
+            int slave; int.TryParse(entSlave.Text, out slave);
             if (slave < 1 || slave > 247) slave = 1;
             lock (spLock)
             {
