@@ -26,12 +26,12 @@ namespace WelvoNex
         private const string VERSION = "V1.0";
 
         // 功能码名称
-        private const int FC_READ_COILS = 0x01;
         /// <summary>
         /// Standard Modbus function codes. The write codes 0x0F and 0x10 match the decimal labels
         /// "15" and "16" in the write combo box, so FcFromText's decimal parse gives the right
         /// code.
         /// </summary>
+        private const int FC_READ_COILS = 0x01;
         private const int FC_READ_DISCRETE = 0x02;
         private const int FC_READ_HOLDING = 0x03;
         private const int FC_READ_INPUT = 0x04;
@@ -50,11 +50,11 @@ namespace WelvoNex
         private const int AUX_QTY = 17;
 
         // 配色
-        private static readonly Color C_BRAND = Color.FromArgb(16, 102, 58);   // 昆仑志成绿（深绿）
         /// <summary>
         /// These colours are used for log lines, buttons and headers. C_BRAND marks TX lines and
         /// active relays, C_GREEN marks RX lines, C_RED marks errors and C_TEAL marks successes.
         /// </summary>
+        private static readonly Color C_BRAND = Color.FromArgb(16, 102, 58);   // 昆仑志成绿（深绿）
         private static readonly Color C_GREEN = Color.FromArgb(62, 132, 66);  // 浅绿
         private static readonly Color C_RED = Color.FromArgb(198, 40, 40);
         private static readonly Color C_TEAL = Color.FromArgb(0, 110, 60);
@@ -101,12 +101,12 @@ namespace WelvoNex
 
         // ===== 通信相关 =====
         private SerialPort sp;
+        private Thread commThread;
         /// <summary>
         /// running is the comm thread's stop flag. pollOn is set by the comm thread and read on the
         /// UI thread to decide whether the poll button starts or stops. Both are volatile because
         /// two threads share them.
         /// </summary>
-        private Thread commThread;
         private volatile bool running;
         private volatile bool pollOn;
         /// <summary>
@@ -132,11 +132,11 @@ namespace WelvoNex
 
         // 同时显示的 03 区读数（只读）
         private List<int> auxValues = new List<int>();
+        private int auxStart = 0;
         /// <summary>
         /// Initial values must match the check boxes' starting Checked states (03 on, 01/02 off),
         /// because the flags only change in CheckedChanged handlers.
         /// </summary>
-        private int auxStart = 0;
         private bool auxOn = true;     // 一起读03的勾选状态
 
         // 01/02 区读数
