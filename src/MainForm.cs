@@ -212,7 +212,7 @@ namespace WelvoNex
             };
             Label hTitle = new Label
             {
-                Text = "大棚主板 Modbus RTU 调试工具  " + VERSION,
+                Text = APP_TITLE + "  " + VERSION,
                 ForeColor = Color.FromArgb(200, 228, 192), BackColor = C_BRAND,
                 Font = new Font("Microsoft YaHei", 10F), AutoSize = true,
                 Location = new Point(16 + hBrand.PreferredWidth + 8, 13)
