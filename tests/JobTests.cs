@@ -1,5 +1,5 @@
 /*
- * One test a job from shared/JOBS.md, through MainForm and the dialogs it opens, against the
+ * One test for each job the program offers, through MainForm and the dialogs it opens, against the
  * mainboard stand-in, then the error paths those jobs rest on.
  */
 using System.Linq;
